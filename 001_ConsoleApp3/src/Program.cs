@@ -1,0 +1,38 @@
+using System;
+using GBS.Data.GBasedbt;
+
+namespace ConsoleApp3
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            Console.WriteLine("Hello World!");
+            GbsConnectionStringBuilder bulder = new GbsConnectionStringBuilder();
+            bulder.Host = "192.168.80.104";
+            bulder.Service = "9088";
+            bulder.Server = "gbase01";
+            bulder.Database = "testdb";
+            bulder.UID = "gbasedbt";
+            bulder.Pwd = "<password>";
+            bulder.DbLocale = "zh_CN.utf8";
+            bulder.ClientLocale = "zh_CN.utf8";
+            // Settings take effect only through the built connection string, so all of them must
+            // be set before this line.
+            GbsConnection conn = new GbsConnection(bulder.ConnectionString);
+            conn.Open();
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"select * from systables";
+                var result = cmd.ExecuteReader();
+                // An empty catalogue prints nothing.
+                while (result.Read())
+                {
+                    // Reads the column by name, so this relies on the result set having a
+                    // "tabname" column; an unknown name makes the indexer throw.
+                    Console.WriteLine(result["tabname"]);
+                }
+            }
+        }
+    }
+}
