@@ -9,7 +9,7 @@ namespace ConsoleApp3
         {
             Console.WriteLine("Hello World!");
             GbsConnectionStringBuilder bulder = new GbsConnectionStringBuilder();
-            bulder.Host = "192.168.80.104";
+            bulder.Host = Environment.GetEnvironmentVariable("GBASE_HOST") ?? "192.168.80.104";
             bulder.Service = "9088";
             bulder.Server = "gbase01";
             bulder.Database = "testdb";

@@ -1,6 +1,7 @@
 using System;
 using System.Buffers;
 using System.Globalization;
+using JetBrains.Annotations;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using GBase.EntityFrameworkCore.Infrastructure.Internal;
 using GBase.EntityFrameworkCore.Utils;
+using JetBrains.Annotations;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Update;

@@ -6,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Scaffolding;
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Generic;
 
+[assembly: DesignTimeProviderServices("GBase.EntityFrameworkCore.Design.Internal.GBaseDesignTimeServices")]
+
 namespace GBase.EntityFrameworkCore.Design.Internal
 {
     // This class used by Scaffold to register EF services

@@ -15,12 +15,13 @@ namespace GBase.EntityFrameworkCore.Query.Internal
             // implementation makes this constructor throw InvalidCastException.
             var sqlExpressionFactory = (GBaseSqlExpressionFactory)dependencies.SqlExpressionFactory;
 
-            // Adds the provider's conversion, date, math, ToString and string translators to those
+            // Adds the provider's conversion, date, EF.Functions, math, ToString and string translators to those
             // the relational base class already registers.
             AddTranslators(
                 new IMethodCallTranslator[] {
                      new GBaseConvertTranslator(sqlExpressionFactory),
                      new GBaseDateTimeMethodTranslator(sqlExpressionFactory),
+                     new GBaseDbFunctionsTranslator(sqlExpressionFactory),
                      new GBaseMathMethodTranslator(sqlExpressionFactory),
                      new GBaseObjectToStringTranslator(sqlExpressionFactory),
                      new GBaseStringMethodTranslator(sqlExpressionFactory)}

@@ -17,7 +17,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.GBase.Infrastructure.Internal;
 using Microsoft.EntityFrameworkCore.GBase.Internal;
-using Microsoft.EntityFrameworkCore.GBase.Metadata.Internal;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Scaffolding;
@@ -89,6 +88,10 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
 
         try
         {
+            // Table names are parsed before any query runs, so a malformed name fails with an
+            // InvalidOperationException before the database is read.
+            var tables = options.Tables.ToList().Select(Parse).ToList();
+
             var databaseModel = new DatabaseModel { DatabaseName = connection.Database };
 
             databaseModel.DefaultSchema = GetDefaultSchema(connection);
@@ -96,9 +99,7 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
             // An explicit schema list overrides the default schema; with neither, no schema filter
             // is produced and every schema is scanned.
             var schemaFilter = GenerateSchemaFilter(options.Schemas.ToList(), databaseModel.DefaultSchema);
-            // Table names are parsed before any query runs, so a malformed name fails with an
-            // InvalidOperationException before the database is read.
-            var tableFilter = GenerateTableFilter(options.Tables.ToList().Select(Parse).ToList(), schemaFilter);
+            var tableFilter = GenerateTableFilter(tables, schemaFilter);
 
             foreach (var table in GetTables(connection, tableFilter))
             {
@@ -289,14 +290,14 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
     }
 
     /// <summary>
-    /// Only CASCADE is mapped; every other delete rule gives null and leaves the default
-    /// referential action.
+    /// Only cascade (GBase's delete rule 'C') is mapped; every other delete rule gives null and
+    /// leaves the default referential action.
     /// </summary>
     private static ReferentialAction? ConvertToReferentialAction(string onDeleteAction)
     {
         switch (onDeleteAction)
         {
-            case "CASCADE":
+            case "C":
                 return ReferentialAction.Cascade;
 
             default:

@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using GBase.EntityFrameworkCore.Infrastructure.Internal;
-using GBase.EntityFrameworkCore.Storage.ValueConversion.Internal;
-using GBase.EntityFrameworkCore.Types;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
