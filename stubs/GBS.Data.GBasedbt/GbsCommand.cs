@@ -11,20 +11,22 @@ namespace GBS.Data.GBasedbt
 {
     public class GbsCommand : DbCommand
     {
+        // Type names become PostgreSQL's in lower case, so a quoted column named after a type
+        // still matches the column that the DDL created.
         private static readonly (Regex Pattern, string Replacement)[] _rewrites =
         {
             (new Regex(@"\bDATETIME\s*\(([^)]*)\)\s*YEAR\s+TO\s+\w+(\s*\(\d\))?", RegexOptions.IgnoreCase), "TIMESTAMP '$1'"),
             (new Regex(@"\bDATETIME\s+YEAR\s+TO\s+FRACTION\s*\((\d)\)", RegexOptions.IgnoreCase), "TIMESTAMP($1)"),
             (new Regex(@"\bDATETIME\s+YEAR\s+TO\s+(FRACTION|\w+)", RegexOptions.IgnoreCase), "TIMESTAMP(0)"),
             (new Regex(@"\bINTERVAL\s*\((\d+)\)\s*(\w+)\s+TO\s+\w+", RegexOptions.IgnoreCase), "INTERVAL '$1 $2'"),
-            (new Regex(@"\b(LVARCHAR|NVARCHAR)\b", RegexOptions.IgnoreCase), "VARCHAR"),
-            (new Regex(@"\bNCHAR\b", RegexOptions.IgnoreCase), "CHAR"),
-            (new Regex(@"\bSMALLFLOAT\b", RegexOptions.IgnoreCase), "REAL"),
-            (new Regex(@"\bSERIAL8\b", RegexOptions.IgnoreCase), "BIGSERIAL"),
-            (new Regex(@"\bMONEY\b", RegexOptions.IgnoreCase), "NUMERIC"),
-            (new Regex(@"\b(BYTE|BLOB)\b", RegexOptions.IgnoreCase), "BYTEA"),
-            (new Regex(@"\bCLOB\b", RegexOptions.IgnoreCase), "TEXT"),
-            (new Regex(@"\bGUID\b", RegexOptions.IgnoreCase), "UUID"),
+            (new Regex(@"\b(LVARCHAR|NVARCHAR)\b", RegexOptions.IgnoreCase), "varchar"),
+            (new Regex(@"\bNCHAR\b", RegexOptions.IgnoreCase), "char"),
+            (new Regex(@"\bSMALLFLOAT\b", RegexOptions.IgnoreCase), "real"),
+            (new Regex(@"\bSERIAL8\b", RegexOptions.IgnoreCase), "bigserial"),
+            (new Regex(@"\bMONEY\b", RegexOptions.IgnoreCase), "numeric"),
+            (new Regex(@"\b(BYTE|BLOB)\b", RegexOptions.IgnoreCase), "bytea"),
+            (new Regex(@"\bCLOB\b", RegexOptions.IgnoreCase), "text"),
+            (new Regex(@"\bGUID\b", RegexOptions.IgnoreCase), "uuid"),
             (new Regex(@"\bTODAY\b", RegexOptions.IgnoreCase), "CURRENT_DATE"),
             (new Regex(@"\b(SYSDATE|CURRENT(?!\s+OF\b))\b", RegexOptions.IgnoreCase), "LOCALTIMESTAMP"),
             (new Regex(@"\bWITH\s+(BUFFERED\s+)?LOG\b", RegexOptions.IgnoreCase), ""),
@@ -34,6 +36,7 @@ namespace GBS.Data.GBasedbt
 
         private readonly NpgsqlCommand _inner = new();
         private GbsConnection _connection;
+        private GbsTransaction _transaction;
 
         public override string CommandText { get; set; } = string.Empty;
 
@@ -59,8 +62,12 @@ namespace GBS.Data.GBasedbt
 
         protected override DbTransaction DbTransaction
         {
-            get => _inner.Transaction;
-            set => _inner.Transaction = (NpgsqlTransaction)value;
+            get => _transaction;
+            set
+            {
+                _transaction = (GbsTransaction)value;
+                _inner.Transaction = _transaction?.Inner;
+            }
         }
 
         /// <summary>

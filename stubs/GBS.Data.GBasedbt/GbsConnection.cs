@@ -46,7 +46,7 @@ namespace GBS.Data.GBasedbt
         public override void ChangeDatabase(string databaseName) => Inner.ChangeDatabase(databaseName);
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
-            => GbsException.Wrap(() => Inner.BeginTransaction(isolationLevel));
+            => GbsException.Wrap(() => new GbsTransaction(this, Inner.BeginTransaction(isolationLevel)));
 
         protected override DbCommand CreateDbCommand() => new GbsCommand { Connection = this };
 

@@ -22,6 +22,10 @@ namespace GBS.Data.GBasedbt
                 {
                     NpgsqlDbType = NpgsqlDbType.Bytea;
                 }
+                else if (value is GbsType.DateTime or GbsType.Date)
+                {
+                    NpgsqlDbType = value == GbsType.Date ? NpgsqlDbType.Date : NpgsqlDbType.Timestamp;
+                }
             }
         }
     }
