@@ -180,3 +180,20 @@ END $$ LANGUAGE plpgsql;
 
 CREATE EVENT TRIGGER gbase_row_count ON ddl_command_end WHEN TAG IN ('CREATE TABLE')
     EXECUTE FUNCTION gbase.add_row_count_triggers();
+
+-- GBase built-ins that the query translators emit and PostgreSQL lacks or spells differently.
+CREATE FUNCTION gbase.year(d timestamp) RETURNS integer AS $$ SELECT extract(year FROM d)::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.month(d timestamp) RETURNS integer AS $$ SELECT extract(month FROM d)::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.day(d timestamp) RETURNS integer AS $$ SELECT extract(day FROM d)::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.hour(d timestamp) RETURNS integer AS $$ SELECT extract(hour FROM d)::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.minute(d timestamp) RETURNS integer AS $$ SELECT extract(minute FROM d)::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.second(d timestamp) RETURNS integer AS $$ SELECT floor(extract(second FROM d))::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.weekday(d timestamp) RETURNS integer AS $$ SELECT extract(dow FROM d)::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.mdy(m integer, d integer, y integer) RETURNS date AS $$ SELECT make_date(y, m, d) $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.add_months(d timestamp, n integer) RETURNS timestamp AS $$ SELECT d + make_interval(months => n) $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.instr(s text, sub text) RETURNS integer AS $$ SELECT position(sub IN s) $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.logn(x double precision) RETURNS double precision AS $$ SELECT ln(x) $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.trunc(x double precision, n integer) RETURNS double precision AS $$ SELECT trunc(x::numeric, n)::double precision $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.round(x double precision, n integer) RETURNS double precision AS $$ SELECT round(x::numeric, n)::double precision $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.sign(x double precision) RETURNS integer AS $$ SELECT pg_catalog.sign(x)::integer $$ LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION gbase.sign(x numeric) RETURNS integer AS $$ SELECT pg_catalog.sign(x)::integer $$ LANGUAGE sql IMMUTABLE;
