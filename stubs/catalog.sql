@@ -197,3 +197,12 @@ CREATE FUNCTION gbase.trunc(x double precision, n integer) RETURNS double precis
 CREATE FUNCTION gbase.round(x double precision, n integer) RETURNS double precision AS $$ SELECT round(x::numeric, n)::double precision $$ LANGUAGE sql IMMUTABLE;
 CREATE FUNCTION gbase.sign(x double precision) RETURNS integer AS $$ SELECT pg_catalog.sign(x)::integer $$ LANGUAGE sql IMMUTABLE;
 CREATE FUNCTION gbase.sign(x numeric) RETURNS integer AS $$ SELECT pg_catalog.sign(x)::integer $$ LANGUAGE sql IMMUTABLE;
+
+-- Full-text search: every +term must occur, no -term may, and of the plain terms at least one.
+CREATE FUNCTION gbase.bts_contains(doc text, query text) RETURNS boolean AS $$
+    SELECT to_tsvector('simple', coalesce(doc, '')) @@ to_tsquery('simple', concat_ws(' & ',
+        '(' || string_agg(w, ' | ') FILTER (WHERE w !~ '^[+-]') || ')',
+        string_agg(substr(w, 2), ' & ') FILTER (WHERE w ~ '^\+'),
+        string_agg('!' || substr(w, 2), ' & ') FILTER (WHERE w ~ '^-')))
+    FROM regexp_split_to_table(trim(query), '\s+') AS w
+$$ LANGUAGE sql STABLE;

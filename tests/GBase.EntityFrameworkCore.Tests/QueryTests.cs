@@ -103,7 +103,7 @@ namespace GBase.EntityFrameworkCore.Tests
         }
 
         [Fact]
-        public void EF_Functions_DateDiff_and_Like_are_computed_by_the_server()
+        public void EF_Functions_DateDiff_Like_and_Match_are_computed_by_the_server()
         {
             var start = new DateTime(1999, 12, 31, 23, 59, 59);
             Assert.Equal(
@@ -116,6 +116,8 @@ namespace GBase.EntityFrameworkCore.Tests
             using var context = new TestContext(Model);
             Assert.Equal(new[] { "Ann" }, context.Set<Person>().Where(p => GBaseDbFunctionsExtensions.Like(EF.Functions, p.Name, "A%")).Select(p => p.Name).ToArray());
             Assert.Equal(new[] { "Cid" }, context.Set<Person>().Where(p => GBaseDbFunctionsExtensions.Like(EF.Functions, p.Amount, "7.2!5", "!")).Select(p => p.Name).ToArray());
+            Assert.Equal(new[] { "Ann", "Cid" }, context.Set<Person>().Where(p => EF.Functions.Match(new[] { p.Name, p.Name }, "cid ann", GBaseMatchSearchMode.NaturalLanguage)).OrderBy(p => p.Name).Select(p => p.Name).ToArray());
+            Assert.Equal(new[] { "  Bob Smith " }, context.Set<Person>().Where(p => EF.Functions.Match(new[] { p.Name }, "+smith -ann", GBaseMatchSearchMode.Boolean)).Select(p => p.Name).ToArray());
         }
     }
 }

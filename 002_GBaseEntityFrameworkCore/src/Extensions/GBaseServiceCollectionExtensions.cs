@@ -39,6 +39,7 @@ namespace GBase.EntityFrameworkCore.Extensions
                 .TryAdd<ISqlExpressionFactory, GBaseSqlExpressionFactory>()
                 .TryAdd<IMethodCallTranslatorProvider, GBaseMethodCallTranslatorProvider>()
                 .TryAdd<IMemberTranslatorProvider, GBaseMemberTranslatorProvider>()
+                .TryAdd<IRelationalSqlTranslatingExpressionVisitorFactory, GBaseSqlTranslatingExpressionVisitorFactory>()
                 .TryAdd<ISingletonOptions, IGBaseOptions>(p => p.GetRequiredService<IGBaseOptions>())
                 .TryAddProviderSpecificServices(
                     b => b
