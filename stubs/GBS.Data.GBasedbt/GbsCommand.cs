@@ -32,6 +32,8 @@ namespace GBS.Data.GBasedbt
             (new Regex(@"\bWITH\s+(BUFFERED\s+)?LOG\b", RegexOptions.IgnoreCase), ""),
         };
 
+        private static readonly Regex _stringLiteral = new("('(?:[^']|'')*')");
+
         private static readonly Regex _selectFirst = new(@"^\s*SELECT\s+FIRST\s+(\d+)\s+(.*?);?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private readonly NpgsqlCommand _inner = new();
@@ -75,11 +77,16 @@ namespace GBS.Data.GBasedbt
         /// </summary>
         public static string Rewrite(string sql)
         {
-            foreach (var (pattern, replacement) in _rewrites)
+            // String literals (the odd pieces) are kept as they are.
+            var pieces = _stringLiteral.Split(sql);
+            for (var i = 0; i < pieces.Length; i += 2)
             {
-                sql = pattern.Replace(sql, replacement);
+                foreach (var (pattern, replacement) in _rewrites)
+                {
+                    pieces[i] = pattern.Replace(pieces[i], replacement);
+                }
             }
-            return _selectFirst.Replace(sql, "SELECT $2 LIMIT $1");
+            return _selectFirst.Replace(string.Concat(pieces), "SELECT $2 LIMIT $1");
         }
 
         public override void Cancel() => _inner.Cancel();
