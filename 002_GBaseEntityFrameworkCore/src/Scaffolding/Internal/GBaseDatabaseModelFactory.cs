@@ -76,6 +76,10 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
         Check.NotNull(connection, nameof(connection));
         Check.NotNull(options, nameof(options));
 
+        // Table names are parsed before any query runs, so a malformed name fails with an
+        // InvalidOperationException before the database is read.
+        var tables = options.Tables.ToList().Select(Parse).ToList();
+
         SetupGBaseOptions(connection);
 
         // The connection is closed in finally only when this method opened it, so a connection
@@ -88,10 +92,6 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
 
         try
         {
-            // Table names are parsed before any query runs, so a malformed name fails with an
-            // InvalidOperationException before the database is read.
-            var tables = options.Tables.ToList().Select(Parse).ToList();
-
             var databaseModel = new DatabaseModel { DatabaseName = connection.Database };
 
             databaseModel.DefaultSchema = GetDefaultSchema(connection);
