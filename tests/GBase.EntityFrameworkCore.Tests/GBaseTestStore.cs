@@ -2,6 +2,9 @@ using GBS.Data.GBasedbt;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 
+// The tests share one database, whose catalog the scaffolding test reads whole.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GBase.EntityFrameworkCore.Tests
 {
     /// <summary>
