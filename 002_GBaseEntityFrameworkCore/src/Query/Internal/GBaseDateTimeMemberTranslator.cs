@@ -41,36 +41,32 @@ namespace GBase.EntityFrameworkCore.Query.Internal
                     return _sqlExpressionFactory.AddInterval(
                         _sqlExpressionFactory.Fragment("DATETIME(1970-01-01 00:00:00) YEAR TO SECOND"),
                         "SECOND",
-                        Function("DBINFO", _sqlExpressionFactory.Constant("utc_current"), typeof(long)));
+                        _sqlExpressionFactory.UnaryFunction("DBINFO", _sqlExpressionFactory.Constant("utc_current"), typeof(long)));
                 case nameof(DateTime.Date):
-                    return Function("DATE", instance, returnType);
+                    return _sqlExpressionFactory.UnaryFunction("DATE", instance, returnType);
                 case nameof(DateTime.Year):
                 case nameof(DateTime.Month):
                 case nameof(DateTime.Day):
                 case nameof(DateTime.Hour):
                 case nameof(DateTime.Minute):
                 case nameof(DateTime.Second):
-                    return Function(member.Name.ToUpperInvariant(), instance, returnType);
+                    return _sqlExpressionFactory.UnaryFunction(member.Name.ToUpperInvariant(), instance, returnType);
                 case nameof(DateTime.DayOfYear):
                     // Days since January 1 of the same year, plus one.
                     return _sqlExpressionFactory.Add(
                         _sqlExpressionFactory.IntegerDifference(
-                            Function("DATE", instance, typeof(DateTime)),
+                            _sqlExpressionFactory.UnaryFunction("DATE", instance, typeof(DateTime)),
                             _sqlExpressionFactory.Function(
                                 "MDY",
-                                new[] { _sqlExpressionFactory.Constant(1), _sqlExpressionFactory.Constant(1), Function("YEAR", instance, typeof(int)) },
+                                new[] { _sqlExpressionFactory.Constant(1), _sqlExpressionFactory.Constant(1), _sqlExpressionFactory.UnaryFunction("YEAR", instance, typeof(int)) },
                                 nullable: true, argumentsPropagateNullability: Statics.TrueArrays[3], typeof(DateTime))),
                         _sqlExpressionFactory.Constant(1));
                 case nameof(DateTime.DayOfWeek):
                     // WEEKDAY counts from 0 for Sunday, as DayOfWeek does.
-                    return Function("WEEKDAY", instance, returnType);
+                    return _sqlExpressionFactory.UnaryFunction("WEEKDAY", instance, returnType);
             }
 
             return null;
         }
-
-        private SqlExpression Function(string name, SqlExpression argument, Type returnType)
-            => _sqlExpressionFactory.Function(
-                name, new[] { argument }, nullable: true, argumentsPropagateNullability: Statics.TrueArrays[1], returnType);
     }
 }

@@ -1,6 +1,5 @@
 using System.Reflection;
 using GBase.EntityFrameworkCore.Extensions;
-using GBase.EntityFrameworkCore.Utils;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Query;
@@ -43,9 +42,9 @@ namespace GBase.EntityFrameworkCore.Query.Internal
 
             var start = arguments[1];
             var end = arguments[2];
-            SqlExpression Diff(string part) => f.Subtract(Part(part, end), Part(part, start));
+            SqlExpression Diff(string part) => f.Subtract(f.UnaryFunction(part, end, typeof(int)), f.UnaryFunction(part, start, typeof(int)));
             SqlExpression Scale(SqlExpression coarse, int factor, string part) => f.Add(f.Multiply(coarse, f.Constant(factor)), Diff(part));
-            SqlExpression Days() => f.IntegerDifference(Part("DATE", end, typeof(DateTime)), Part("DATE", start, typeof(DateTime)));
+            SqlExpression Days() => f.IntegerDifference(f.UnaryFunction("DATE", end, typeof(DateTime)), f.UnaryFunction("DATE", start, typeof(DateTime)));
             SqlExpression Hours() => Scale(Days(), 24, "HOUR");
             SqlExpression Minutes() => Scale(Hours(), 60, "MINUTE");
             SqlExpression Seconds() => Scale(Minutes(), 60, "SECOND");
@@ -62,9 +61,5 @@ namespace GBase.EntityFrameworkCore.Query.Internal
                 _ => null,
             };
         }
-
-        private SqlExpression Part(string name, SqlExpression date, Type type = null)
-            => _sqlExpressionFactory.Function(
-                name, new[] { date }, nullable: true, argumentsPropagateNullability: Statics.TrueArrays[1], type ?? typeof(int));
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using GBase.EntityFrameworkCore.Utils;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -34,6 +35,12 @@ namespace GBase.EntityFrameworkCore.Query.Internal
                 typeof(DateTime),
                 date.TypeMapping ?? _typeMappingSource.FindMapping(typeof(DateTime)));
         }
+
+        /// <summary>
+        /// A one-argument GBase function whose result is null when its argument is, e.g. YEAR(d).
+        /// </summary>
+        public virtual SqlExpression UnaryFunction(string name, SqlExpression argument, Type returnType)
+            => Function(name, new[] { argument }, nullable: true, argumentsPropagateNullability: Statics.TrueArrays[1], returnType);
 
         /// <summary>
         /// A difference typed as int, e.g. of two dates, whose own subtraction keeps no CLR type.
