@@ -49,7 +49,7 @@ namespace GBase.EntityFrameworkCore.Tests
         {
             using (var context = Context())
             {
-                var ann = new Customer { Name = "Ann", Orders = { new Order { Note = "first" }, new Order { Note = "second" } } };
+                var ann = new Customer { Name = "Ann", Orders = { new Order { Note = "first" }, new Order { Note = "second" }, new Order { Note = "third" } } };
                 var bob = new Customer { Name = "Bob" };
                 context.AddRange(ann, bob);
                 context.SaveChanges();
@@ -65,7 +65,17 @@ namespace GBase.EntityFrameworkCore.Tests
             using (var context = Context())
             {
                 Assert.Equal(new[] { "Ann", "Robert" }, context.Set<Customer>().OrderBy(c => c.Id).Select(c => c.Name).ToArray());
-                Assert.Equal(new[] { "second" }, context.Set<Order>().Select(o => o.Note).ToArray());
+                Assert.Equal(new[] { "second", "third" }, context.Set<Order>().OrderBy(o => o.Id).Select(o => o.Note).ToArray());
+
+                // Ann still has two orders: the database's ON DELETE CASCADE removes them with her.
+                context.Remove(context.Set<Customer>().Single(c => c.Name == "Ann"));
+                context.SaveChanges();
+            }
+
+            using (var context = Context())
+            {
+                Assert.Equal(new[] { "Robert" }, context.Set<Customer>().Select(c => c.Name).ToArray());
+                Assert.Empty(context.Set<Order>());
             }
         }
 
