@@ -53,6 +53,7 @@ namespace GBase.EntityFrameworkCore.Tests
                 new ModelReverseEngineerOptions(),
                 new ModelCodeGenerationOptions { ContextName = "ShopContext", ModelNamespace = "Shop", ContextNamespace = "Shop", RootNamespace = "Shop", Language = "C#" });
             Assert.Contains($"optionsBuilder.UseGBase(\"{GBaseTestStore.ConnectionString}\")", code.ContextFile.Code);
+            Assert.Equal(new[] { "ScaffoldCustomer.cs", "ScaffoldOrder.cs" }, code.AdditionalFiles.Select(f => f.Path).Order());
             Assert.Contains(code.AdditionalFiles, f => f.Path == "ScaffoldCustomer.cs" && f.Code.Contains("ICollection<ScaffoldOrder> ScaffoldOrders"));
         }
 

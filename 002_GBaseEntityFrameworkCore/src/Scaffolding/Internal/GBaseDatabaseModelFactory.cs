@@ -96,9 +96,9 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
 
             databaseModel.DefaultSchema = GetDefaultSchema(connection);
 
-            // An explicit schema list overrides the default schema; with neither, no schema filter
-            // is produced and every schema is scanned.
-            var schemaFilter = GenerateSchemaFilter(options.Schemas.ToList(), databaseModel.DefaultSchema);
+            // An explicit schema list overrides the default schema, which narrows the scan only when
+            // neither tables nor schemas are named; with no filter at all every schema is scanned.
+            var schemaFilter = GenerateSchemaFilter(options.Schemas.ToList(), tables.Count > 0 ? null : databaseModel.DefaultSchema);
             var tableFilter = GenerateTableFilter(tables, schemaFilter);
 
             foreach (var table in GetTables(connection, tableFilter))
