@@ -27,7 +27,7 @@ if [ -n "${fresh:-}" ]; then
     psql() { as_postgres "$bin/psql" -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$port" -U postgres "$@"; }
     psql -d postgres -c "CREATE ROLE gbasedbt LOGIN PASSWORD '<password>'" \
         -c "ALTER ROLE gbasedbt SET search_path = \"\$user\", public, gbase, pg_catalog"
-    psql -d template1 -f "$here/catalog.sql" -c "CREATE SCHEMA gbasedbt AUTHORIZATION gbasedbt"
+    psql -d template1 -f - -c "CREATE SCHEMA gbasedbt AUTHORIZATION gbasedbt" < "$here/catalog.sql"
     psql -d postgres -c "CREATE DATABASE testdb OWNER gbasedbt" -c "CREATE DATABASE sysmaster OWNER gbasedbt" \
         -c "ALTER ROLE gbasedbt CREATEDB"
 fi
