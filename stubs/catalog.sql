@@ -158,33 +158,24 @@ CREATE FUNCTION gbase.dbinfo(what text) RETURNS bigint AS $$
         WHEN 'utc_current' THEN extract(epoch FROM now())::bigint END
 $$ LANGUAGE sql VOLATILE;
 
--- The client's own statement (trigger depth 1 before it runs) is counted by the first AFTER trigger
--- that follows; the statements that its referential actions set off fire later and are not counted.
+-- The client's own statement (trigger depth 1) starts the count at zero and adds each row it
+-- processes; the statements that its referential actions set off run deeper and are not counted.
 CREATE FUNCTION gbase.count_rows() RETURNS trigger AS $$
 BEGIN
-    IF TG_WHEN = 'BEFORE' THEN
-        IF pg_trigger_depth() = 1 THEN
-            PERFORM set_config('gbase.sqlerrd2_pending', 'on', false);
-        END IF;
-    ELSIF current_setting('gbase.sqlerrd2_pending', true) = 'on' THEN
-        PERFORM set_config('gbase.sqlerrd2_pending', 'off', false);
-        IF TG_OP = 'DELETE' THEN
-            PERFORM set_config('gbase.sqlerrd2', (SELECT count(*) FROM old_rows)::text, false);
-        ELSE
-            PERFORM set_config('gbase.sqlerrd2', (SELECT count(*) FROM new_rows)::text, false);
-        END IF;
+    IF pg_trigger_depth() = 1 THEN
+        PERFORM set_config('gbase.sqlerrd2', CASE TG_LEVEL WHEN 'STATEMENT' THEN 0
+            ELSE coalesce(nullif(current_setting('gbase.sqlerrd2', true), ''), '0')::bigint + 1 END::text, false);
     END IF;
-    RETURN NULL;
+    IF TG_OP = 'DELETE' THEN RETURN OLD; END IF;
+    RETURN NEW;
 END $$ LANGUAGE plpgsql;
 
 CREATE FUNCTION gbase.add_row_count_triggers() RETURNS event_trigger AS $$
 DECLARE obj record;
 BEGIN
     FOR obj IN SELECT * FROM pg_event_trigger_ddl_commands() WHERE command_tag = 'CREATE TABLE' AND object_type = 'table' LOOP
-        EXECUTE format('CREATE TRIGGER gbase_sqlerrd2_b BEFORE INSERT OR UPDATE OR DELETE ON %s FOR EACH STATEMENT EXECUTE FUNCTION gbase.count_rows()', obj.object_identity);
-        EXECUTE format('CREATE TRIGGER gbase_sqlerrd2_i AFTER INSERT ON %s REFERENCING NEW TABLE AS new_rows FOR EACH STATEMENT EXECUTE FUNCTION gbase.count_rows()', obj.object_identity);
-        EXECUTE format('CREATE TRIGGER gbase_sqlerrd2_u AFTER UPDATE ON %s REFERENCING NEW TABLE AS new_rows FOR EACH STATEMENT EXECUTE FUNCTION gbase.count_rows()', obj.object_identity);
-        EXECUTE format('CREATE TRIGGER gbase_sqlerrd2_d AFTER DELETE ON %s REFERENCING OLD TABLE AS old_rows FOR EACH STATEMENT EXECUTE FUNCTION gbase.count_rows()', obj.object_identity);
+        EXECUTE format('CREATE TRIGGER gbase_sqlerrd2_s BEFORE INSERT OR UPDATE OR DELETE ON %s FOR EACH STATEMENT EXECUTE FUNCTION gbase.count_rows()', obj.object_identity);
+        EXECUTE format('CREATE TRIGGER gbase_sqlerrd2_r BEFORE INSERT OR UPDATE OR DELETE ON %s FOR EACH ROW EXECUTE FUNCTION gbase.count_rows()', obj.object_identity);
     END LOOP;
 END $$ LANGUAGE plpgsql;
 
