@@ -149,7 +149,7 @@ CREATE FUNCTION gbase.bitand(a integer, b integer) RETURNS integer AS $$ SELECT 
 CREATE OPERATOR gbase.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 
 -- DBINFO: sqlca.sqlerrd1 is the session's last serial, sqlca.sqlerrd2 the rows that the
--- connection's previous statement touched (kept by the statement triggers below), utc_current the
+-- connection's previous statement touched (kept by the triggers below), utc_current the
 -- UTC time in seconds.
 CREATE FUNCTION gbase.dbinfo(what text) RETURNS bigint AS $$
     SELECT CASE lower(what)
