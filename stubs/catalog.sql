@@ -164,7 +164,7 @@ CREATE FUNCTION gbase.count_rows() RETURNS trigger AS $$
 BEGIN
     IF pg_trigger_depth() = 1 THEN
         PERFORM set_config('gbase.sqlerrd2', CASE TG_LEVEL WHEN 'STATEMENT' THEN 0
-            ELSE coalesce(nullif(current_setting('gbase.sqlerrd2', true), ''), '0')::bigint + 1 END::text, false);
+            ELSE gbase.dbinfo('sqlca.sqlerrd2') + 1 END::text, false);
     END IF;
     IF TG_OP = 'DELETE' THEN RETURN OLD; END IF;
     RETURN NEW;
