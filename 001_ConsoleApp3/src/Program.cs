@@ -19,12 +19,12 @@ namespace ConsoleApp3
             bulder.ClientLocale = "zh_CN.utf8";
             // Settings take effect only through the built connection string, so all of them must
             // be set before this line.
-            GbsConnection conn = new GbsConnection(bulder.ConnectionString);
+            using GbsConnection conn = new GbsConnection(bulder.ConnectionString);
             conn.Open();
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = @"select * from systables";
-                var result = cmd.ExecuteReader();
+                using var result = cmd.ExecuteReader();
                 // An empty catalogue prints nothing.
                 while (result.Read())
                 {
