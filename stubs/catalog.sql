@@ -145,9 +145,6 @@ $$ LANGUAGE sql IMMUTABLE;
 
 CREATE FUNCTION gbase.bitand(a integer, b integer) RETURNS integer AS $$ SELECT a & b $$ LANGUAGE sql IMMUTABLE;
 
--- String + string, as the scaffolding table filter writes it.
-CREATE OPERATOR gbase.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
-
 -- DBINFO: sqlca.sqlerrd1 is the session's last serial, sqlca.sqlerrd2 the rows that the
 -- connection's previous statement touched (kept by the triggers below), utc_current the
 -- UTC time in seconds.

@@ -46,6 +46,9 @@ namespace GBase.EntityFrameworkCore.Tests
             Assert.Equal("ordered", Assert.Single(Assert.Single(orders.Indexes).Columns).Name);
             var foreignKey = Assert.Single(orders.ForeignKeys);
             Assert.Equal((customers, "customer_id", "id", ReferentialAction.Cascade), (foreignKey.PrincipalTable, foreignKey.Columns.Single().Name, foreignKey.PrincipalColumns.Single().Name, foreignKey.OnDelete));
+            // The orders that reference the customers are left out with their foreign key.
+            var customersOnly = services.GetRequiredService<IDatabaseModelFactory>().Create(GBaseTestStore.ConnectionString, new DatabaseModelFactoryOptions(new[] { "scaffold_customers" }));
+            Assert.Empty(Assert.Single(customersOnly.Tables).ForeignKeys);
 
             var code = services.GetRequiredService<IReverseEngineerScaffolder>().ScaffoldModel(
                 GBaseTestStore.ConnectionString,

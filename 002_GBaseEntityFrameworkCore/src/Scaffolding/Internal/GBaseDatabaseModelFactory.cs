@@ -164,10 +164,9 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
         }
 
 
-        // Doubled closing brackets inside a bracketed part are removed rather than collapsed to
-        // one bracket.
-        var firstPart = match.Groups["part1"].Value.Replace("]]", string.Empty);
-        var secondPart = match.Groups["part2"].Value.Replace("]]", string.Empty);
+        // Doubled closing brackets inside a bracketed part are collapsed to one bracket.
+        var firstPart = match.Groups["part1"].Value.Replace("]]", "]");
+        var secondPart = match.Groups["part2"].Value.Replace("]]", "]");
         if (!string.IsNullOrEmpty(secondPart))
         {
             return (firstPart, secondPart);
@@ -271,7 +270,7 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
                         .AppendJoin(", ", schemaQualified.Select(e => EscapeLiteral(e.Table)));
                     tableFilterBuilder.Append(") AND (");
                     tableFilterBuilder.Append(s);
-                    tableFilterBuilder.Append(" + N'.' + ");
+                    tableFilterBuilder.Append(" || '.' || ");
                     tableFilterBuilder.Append(t);
                     tableFilterBuilder.Append(") IN (");
                     tableFilterBuilder
@@ -649,11 +648,11 @@ ORDER BY table_schema, table_name, index_name, key_ordinal";
             // the referencing index, so the Nth referencing column always lines up with the Nth
             // referenced column.
             command.CommandText = $@"SELECT
-TRIM(tf.owner) AS table_schema,
-tf.tabname AS table_name,
+TRIM(t.owner) AS table_schema,
+t.tabname AS table_name,
 fk.constrname AS name,
-TRIM(t.owner) AS principal_table_schema,
-t.tabname AS principal_table_name,
+TRIM(tp.owner) AS principal_table_schema,
+tp.tabname AS principal_table_name,
 r.delrule AS delete_referential_action_desc,
 fc.colname AS column_name,
 pc.colname AS referenced_column_name
@@ -665,8 +664,8 @@ ON pk.tabid = pi.tabid
 AND pi.idxname = pk.idxname
 INNER JOIN syscolumns pc
 ON pk.tabid = pc.tabid
-INNER JOIN systables t
-ON pk.tabid = t.tabid
+INNER JOIN systables tp
+ON pk.tabid = tp.tabid
 INNER JOIN sysconstraints fk
 ON r.constrid = fk.constrid
 INNER JOIN sysindexes fi
@@ -674,10 +673,10 @@ ON fk.tabid = fi.tabid
 AND fi.idxname = fk.idxname
 INNER JOIN syscolumns fc
 ON fk.tabid = fc.tabid
-INNER JOIN systables tf
-ON fk.tabid = tf.tabid
+INNER JOIN systables t
+ON fk.tabid = t.tabid
 WHERE {tableFilter}
-AND t.tabid >= 100 AND tf.tabid >= 100 AND ((pc.colno = ABS(pi.part1) AND fc.colno = ABS(fi.part1))
+AND tp.tabid >= 100 AND t.tabid >= 100 AND ((pc.colno = ABS(pi.part1) AND fc.colno = ABS(fi.part1))
 OR (pc.colno = ABS(pi.part2) AND fc.colno = ABS(fi.part2))
 OR (pc.colno = ABS(pi.part3) AND fc.colno = ABS(fi.part3))
 OR (pc.colno = ABS(pi.part4) AND fc.colno = ABS(fi.part4))
