@@ -113,6 +113,17 @@ namespace GBase.EntityFrameworkCore.Tests
         }
 
         [Fact]
+        public void Inserts_that_a_flush_takes_past_the_parameter_limit_still_land_once()
+        {
+            GBaseTestStore.Execute("INSERT INTO save_customers (name) VALUES ('Ann')");
+            // 700 orders of three parameters each: the tag after them flushes 2100 parameters.
+            var orders = Enumerable.Range(1001, 700).Select(i => new Order { Id = i, CustomerId = 1, Note = "n" });
+            RowsOfLastStatement(1000, c => c.AddRange(orders.Append<object>(new Customer { Name = "Bob" }).Append(new Tag { Code = 1, Label = "one" })));
+            using var check = Context();
+            Assert.Equal((2, 700, 1), (check.Set<Customer>().Count(), check.Set<Order>().Count(), check.Set<Tag>().Count()));
+        }
+
+        [Fact]
         public void Changing_or_deleting_a_row_that_is_gone_is_a_concurrency_failure()
         {
             GBaseTestStore.Execute("INSERT INTO save_tags VALUES (7, 'seven')");
@@ -130,10 +141,16 @@ namespace GBase.EntityFrameworkCore.Tests
         }
 
         [Fact]
-        public async Task SaveChangesAsync_reports_a_GBase_error_as_SaveChangesFailed()
+        public async Task SaveChangesAsync_reads_serial_keys_back_and_reports_a_GBase_error_as_SaveChangesFailed()
         {
             GBaseTestStore.Execute("INSERT INTO save_tags VALUES (5, 'five')");
             using var context = Context();
+            var ann = new Customer { Name = "Ann" };
+            var bob = new Customer { Name = "Bob" };
+            context.AddRange(ann, bob, new Tag { Code = 6, Label = "six" });
+            await context.SaveChangesAsync();
+            Assert.True(ann.Id > 0 && bob.Id == ann.Id + 1);
+
             context.Add(new Tag { Code = 5, Label = "again" });
             var error = await Assert.ThrowsAsync<DbUpdateException>(() => context.SaveChangesAsync());
             Assert.Equal(GBaseStrings.SaveChangesFailed, error.Message);

@@ -69,16 +69,15 @@ namespace GBase.EntityFrameworkCore.Update
         /// </summary>
         protected override void RollbackLastCommand(IReadOnlyModificationCommand modificationCommand)
         {
-            // A non-empty buffer means the last accepted command is a buffered insert that never
-            // reached the base batch, so it is removed here instead.
+            // A non-empty buffer means the last command is a buffered insert, so it leaves the buffer
+            // too. The base rollback also takes back the SQL of inserts that the command flushed,
+            // so those wait in the buffer again.
             if (_pendingBulkInsertCommands.Count > 0)
             {
                 _pendingBulkInsertCommands.RemoveAt(_pendingBulkInsertCommands.Count - 1);
             }
-            else
-            {
-                base.RollbackLastCommand(modificationCommand);
-            }
+            base.RollbackLastCommand(modificationCommand);
+            _pendingBulkInsertCommands.AddRange(ModificationCommands.Skip(ResultSetMappings.Count + _pendingBulkInsertCommands.Count));
         }
 
         public override void Execute(IRelationalConnection connection)
@@ -320,7 +319,7 @@ namespace GBase.EntityFrameworkCore.Update
 
             if (resultSetMapping != ResultSetMapping.NoResults)
             {
-                ResultSetMappings[ResultSetMappings.Count - 1] = ResultSetMapping.NotLastInResultSet;
+                ResultSetMappings[ResultSetMappings.Count - 1] = ResultSetMapping.LastInResultSet;
             }
         }
 
