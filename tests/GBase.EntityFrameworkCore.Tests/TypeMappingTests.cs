@@ -101,6 +101,8 @@ namespace GBase.EntityFrameworkCore.Tests
             command.CommandText = "SELECT COUNT(*) FROM systables WHERE tabid = 1 AND " + boolean.GenerateSqlLiteral(true);
             Assert.Equal(1L, command.ExecuteScalar());
 
+            Assert.Equal(("varchar(40)", "lvarchar(300)"), (source.FindMapping(typeof(string), null, size: 40)!.StoreType, source.FindMapping(typeof(string), null, size: 300)!.StoreType));
+
             foreach (var (storeType, expected) in new[] { ("text", GbsType.Text), ("clob", GbsType.Clob) })
             {
                 var parameter = (GbsParameter)source.FindMapping(storeType)!.CreateParameter(command, "p", "abcdef");

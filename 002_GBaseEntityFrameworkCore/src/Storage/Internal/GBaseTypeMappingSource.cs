@@ -114,7 +114,7 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
             _guid = new(storeType: "guid", dbType: System.Data.DbType.Guid);
 
             _variableLengthMaxUnicodeString = new GBaseStringTypeMapping("varchar(255)", unicode: true);
-            _variableLengthMaxAnsiString = new GBaseStringTypeMapping("varchar(255)", unicode: true);
+            _variableLengthMaxAnsiString = new GBaseStringTypeMapping("varchar(255)", unicode: false);
             _variableLengthMaxBinary = new GBaseByteArrayTypeMapping("byte", System.Data.DbType.Binary);
 
             _options = options;
@@ -281,11 +281,11 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
 
                     if (size != null)
                     {
-                        // Any size that survives the cap produces the same "varchar(255)" store
-                        // type. The computed size is not passed to the mapping.
+                        // A size up to 255 gives a varchar of that size, a longer one an lvarchar.
                         return new GBaseStringTypeMapping(
-                            "varchar(255)",
-                            unicode: !isAnsi);
+                            size <= 255 ? $"varchar({size})" : $"lvarchar({size})",
+                            unicode: !isAnsi,
+                            size: size);
                     }
 
                     // Only an explicit IsUnicode of false counts as ANSI, so a null unicode facet
@@ -329,8 +329,8 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
         
         /// <summary>
         /// This keeps the base class parsing of size, precision and scale. It also appends "
-        /// unsigned" when the original name contains that word in any case, so "int unsigned"
-        /// parses to "int unsigned" and not "int".
+        /// unsigned" when the original name contains that word in any case and the parsed name
+        /// lost it, so "int(10) unsigned" parses to "int unsigned" and not "int".
         /// </summary>
         protected override string ParseStoreTypeName(
             string? storeTypeName,
@@ -343,6 +343,7 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
                 storeTypeName, ref unicode, ref size, ref precision, ref scale);
 
             return (storeTypeName?.IndexOf("unsigned", StringComparison.OrdinalIgnoreCase) ?? -1) >= 0
+                   && name!.IndexOf("unsigned", StringComparison.OrdinalIgnoreCase) < 0
                 ? name + " unsigned"
                 : name;
         }
