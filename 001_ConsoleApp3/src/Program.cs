@@ -8,18 +8,18 @@ namespace ConsoleApp3
         static void Main(string[] args)
         {
             Console.WriteLine("Hello World!");
-            GbsConnectionStringBuilder bulder = new GbsConnectionStringBuilder();
-            bulder.Host = Environment.GetEnvironmentVariable("GBASE_HOST") ?? "192.168.80.104";
-            bulder.Service = "9088";
-            bulder.Server = "gbase01";
-            bulder.Database = "testdb";
-            bulder.UID = "gbasedbt";
-            bulder.Pwd = "<password>";
-            bulder.DbLocale = "zh_CN.utf8";
-            bulder.ClientLocale = "zh_CN.utf8";
+            GbsConnectionStringBuilder builder = new GbsConnectionStringBuilder();
+            builder.Host = Environment.GetEnvironmentVariable("GBASE_HOST") ?? "192.168.80.104";
+            builder.Service = "9088";
+            builder.Server = "gbase01";
+            builder.Database = "testdb";
+            builder.UID = "gbasedbt";
+            builder.Pwd = "<password>";
+            builder.DbLocale = "zh_CN.utf8";
+            builder.ClientLocale = "zh_CN.utf8";
             // Settings take effect only through the built connection string, so all of them must
             // be set before this line.
-            using GbsConnection conn = new GbsConnection(bulder.ConnectionString);
+            using GbsConnection conn = new GbsConnection(builder.ConnectionString);
             conn.Open();
             using (var cmd = conn.CreateCommand())
             {
