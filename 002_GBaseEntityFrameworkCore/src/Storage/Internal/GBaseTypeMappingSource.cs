@@ -30,7 +30,7 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
         private readonly GBaseStringTypeMapping _nchar;
         private readonly GBaseStringTypeMapping _nvarchar;
 
-        private readonly GBaseStringTypeMapping _lvarchar500;
+        private readonly GBaseStringTypeMapping _lvarchar255;
         private readonly GBaseStringTypeMapping _varchar100;
 
         private readonly GBaseDateTimeTypeMapping _date;
@@ -86,9 +86,7 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
             _varchar = new GBaseStringTypeMapping("varchar", true);
             _nchar = new GBaseStringTypeMapping("nchar", true);
             _nvarchar = new GBaseStringTypeMapping("nvarchar", true);
-            // The store name gives a length of 255 even though the field name says 500; the store
-            // name is what reaches the database.
-            _lvarchar500 = new GBaseStringTypeMapping("lvarchar(255)", true);
+            _lvarchar255 = new GBaseStringTypeMapping("lvarchar(255)", true);
             _varchar100 = new GBaseStringTypeMapping("varchar(100)", unicode: false, size: 255);
 
             _date = new GBaseDateTimeTypeMapping("date", null, System.Data.DbType.Date, StoreTypePostfix.Precision);
@@ -106,9 +104,9 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
 
             // The "byte" column size is one less than the "blob" size of int.MaxValue. "text" and
             // "clob" below follow the same pattern.
-            _byte = new GBaseByteArrayTypeMapping("byte", System.Data.DbType.Binary, 0x7FFFFFFE);
+            _byte = new GBaseByteArrayTypeMapping("byte", System.Data.DbType.Binary, int.MaxValue - 1);
             _blob = new GBaseByteArrayTypeMapping("blob", System.Data.DbType.Binary, int.MaxValue);
-            _text = new GBaseStringTypeMapping("text", unicode: true, size: 0x7FFFFFFE);
+            _text = new GBaseStringTypeMapping("text", unicode: true, size: int.MaxValue - 1);
             _clob = new GBaseStringTypeMapping("clob", unicode: true, size: int.MaxValue);
 
             _guid = new(storeType: "guid", dbType: System.Data.DbType.Guid);
@@ -125,7 +123,7 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
             // The lookup ignores case, so "INTEGER" and "integer" find the same entry. Several
             // aliases share one mapping instance, for example int8, bigserial and serial8 all use
             // bigint.
-            var storeTypeMappings =
+            _storeTypeMappings =
                 new Dictionary<string, RelationalTypeMapping[]>(StringComparer.OrdinalIgnoreCase)
                 {
                     { "boolean", [_boolean] },
@@ -169,8 +167,6 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
                     { "guid", [_guid] },
                 };
 
-            // Set up the mapping dictionaries
-            _storeTypeMappings = storeTypeMappings;
             // Only these CLR types resolve directly by type. string and byte[] are sized per
             // property below, and any other type returns null so the base class can try.
             _clrTypeMappings
