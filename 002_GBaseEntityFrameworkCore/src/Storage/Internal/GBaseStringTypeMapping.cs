@@ -64,22 +64,18 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
         {
             if (parameter is GbsParameter gbaseParameter)
             {
-                var currentType = gbaseParameter.GbsType;
                 // Size int.MaxValue maps to Clob and int.MaxValue - 1 to Text; any other size
                 // leaves the current type unchanged.
                 gbaseParameter.GbsType = Size == int.MaxValue
                     ? GbsType.Clob
                     : Size == int.MaxValue - 1
                         ? GbsType.Text
-                        : currentType;
+                        : gbaseParameter.GbsType;
             }
 
             var value = parameter.Value;
-            var valueStr = value as string;
             // Strings count characters and byte arrays count bytes; any other value yields null.
-            int? length = valueStr != null
-                ? valueStr.Length
-                : (value as byte[])?.Length;
+            int? length = (value as string)?.Length ?? (value as byte[])?.Length;
             // Size stays 0 for every non-large-text type.
             parameter.Size = 0;
 

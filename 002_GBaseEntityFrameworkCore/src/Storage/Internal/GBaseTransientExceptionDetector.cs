@@ -12,7 +12,7 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
         /// </summary>
         public static bool ShouldRetryOn([NotNull] Exception ex)
             => ex is GbsException exception
-                ? exception. IsTransient
+                ? exception.IsTransient
                 : ex is TimeoutException;
     }
 }
