@@ -53,7 +53,7 @@ namespace GBase.EntityFrameworkCore.Infrastructure.Internal
             {
                 // Null and false both write "0" and true writes "1", because bool hashes to 0 or 1
                 // and a missing value falls back to 0.
-                debugInfo["GBase:UseRowNumberForPaging"] = ((long?)Extension._rowNumberPaging?.GetHashCode() ?? 0).ToString(CultureInfo.InvariantCulture);
+                debugInfo["GBase:UseRowNumberForPaging"] = (Extension._rowNumberPaging?.GetHashCode() ?? 0).ToString(CultureInfo.InvariantCulture);
             }
 
             public override int GetServiceProviderHashCode()
@@ -62,11 +62,9 @@ namespace GBase.EntityFrameworkCore.Infrastructure.Internal
                 // mutated after creation.
                 if (!_serviceProviderHash.HasValue)
                 {
-                    int num = 397 * base.GetServiceProviderHashCode();
-                    bool? rowNumberPaging = Extension._rowNumberPaging;
                     // Example: base hash h with paging true gives (397 * h) ^ 1. Null and false
                     // both contribute 0, so they produce the same hash.
-                    _serviceProviderHash = num ^ (rowNumberPaging.HasValue ? rowNumberPaging.GetValueOrDefault().GetHashCode() : 0);
+                    _serviceProviderHash = (397 * base.GetServiceProviderHashCode()) ^ (Extension._rowNumberPaging?.GetHashCode() ?? 0);
                 }
 
                 return _serviceProviderHash.Value;
@@ -108,9 +106,9 @@ namespace GBase.EntityFrameworkCore.Infrastructure.Internal
         {
             // Only the fresh clone is changed. The current instance, which built options may
             // already reference, stays as it was.
-            GBaseOptionsExtension obj = (GBaseOptionsExtension)Clone();
-            obj._rowNumberPaging = rowNumberPaging;
-            return obj;
+            var clone = (GBaseOptionsExtension)Clone();
+            clone._rowNumberPaging = rowNumberPaging;
+            return clone;
         }
 
         public override void ApplyServices(IServiceCollection services)
