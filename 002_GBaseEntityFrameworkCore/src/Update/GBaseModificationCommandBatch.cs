@@ -130,14 +130,14 @@ namespace GBase.EntityFrameworkCore.Update
                     // No read-back anywhere: the whole batch runs as one store command and the
                     // reader is consumed for affected counts.
                     var storeCommand = StoreCommand;
-                    using (var readerColumns = storeCommand.RelationalCommand.ExecuteReader(
+                    using (var dataReader = storeCommand.RelationalCommand.ExecuteReader(
                                new RelationalCommandParameterObject(
                                    connection,
                                    storeCommand.ParameterValues,
                                    null,
                                    Dependencies.CurrentContext.Context, null)))
                     {
-                        Consume(readerColumns);
+                        Consume(dataReader);
                     }
                 }
             }
@@ -158,12 +158,12 @@ namespace GBase.EntityFrameworkCore.Update
         /// </summary>
         private void GenerateAndConsumeSelectionCommand(IReadOnlyModificationCommand command, string commandText, IRelationalConnection connection, int commandPosition)
         {
-            var builder = this.Dependencies.CommandBuilderFactory.Create().Append(commandText);
+            var builder = Dependencies.CommandBuilderFactory.Create().Append(commandText);
             var dict = new Dictionary<string, object>();
             // Only key columns that are not read back become select parameters. Ordering uses the
             // number in the name, so "p10" follows "p2". Convert.ToInt32 throws if anything but
             // digits remains once every "p" is removed.
-            foreach (var item in ColumnModificationParamterHandler(command.ColumnModifications).Where(o => o.Value.IsKey && !o.Value.IsRead).OrderBy(o => Convert.ToInt32(o.Key.Replace("p", ""))))
+            foreach (var item in ColumnModificationsByParameterName(command.ColumnModifications).Where(o => o.Value.IsKey && !o.Value.IsRead).OrderBy(o => Convert.ToInt32(o.Key.Replace("p", ""))))
             {
                 var o = item.Value;
                 if (o.UseCurrentValueParameter)
@@ -181,15 +181,15 @@ namespace GBase.EntityFrameworkCore.Update
             var sqlCommand = new RawSqlCommand(builder.Build(), dict);
             // The select must return the row for this command position, since ConsumeResultSet
             // maps it using ResultSetMappings at that index.
-            using var readerColumns = sqlCommand.RelationalCommand.ExecuteReader(new RelationalCommandParameterObject(connection, dict, null, Dependencies.CurrentContext.Context, null));
-            ConsumeResultSet(commandPosition, readerColumns);
+            using var dataReader = sqlCommand.RelationalCommand.ExecuteReader(new RelationalCommandParameterObject(connection, dict, null, Dependencies.CurrentContext.Context, null));
+            ConsumeResultSet(commandPosition, dataReader);
         }
 
         /// <summary>
         /// Registers each column once: under its current-value name if it has one, otherwise under
         /// its original-value name. A repeated name makes Dictionary.Add throw.
         /// </summary>
-        private Dictionary<string, IColumnModification> ColumnModificationParamterHandler(IReadOnlyList<IColumnModification> columnModifications)
+        private Dictionary<string, IColumnModification> ColumnModificationsByParameterName(IReadOnlyList<IColumnModification> columnModifications)
         {
             var dict = new Dictionary<string, IColumnModification>(ParameterValues.Count());
             foreach (var o in columnModifications)
@@ -214,11 +214,11 @@ namespace GBase.EntityFrameworkCore.Update
         /// <param name="connection"></param>
         private void GenerateAndRunModificationCommand(IReadOnlyModificationCommand command, string commandText, IRelationalConnection connection)
         {
-            var builder = this.Dependencies.CommandBuilderFactory.Create().Append(commandText);
+            var builder = Dependencies.CommandBuilderFactory.Create().Append(commandText);
             var dict = new Dictionary<string, object>();
             // Write-column parameters go in before condition-column parameters, the same order
             // AddParameters uses.
-            foreach (var o in ColumnModificationParamterHandler(command.ColumnModifications.Where(o => o.IsWrite).ToList()).OrderBy(o => Convert.ToInt32(o.Key.Replace("p", ""))))
+            foreach (var o in ColumnModificationsByParameterName(command.ColumnModifications.Where(o => o.IsWrite).ToList()).OrderBy(o => Convert.ToInt32(o.Key.Replace("p", ""))))
             {
                 var col = o.Value;
                 if (col.UseCurrentValueParameter)
@@ -237,8 +237,8 @@ namespace GBase.EntityFrameworkCore.Update
             }
             // Condition columns supply the parameters for the statement's WHERE values, added
             // after all written values.
-            var colNames = command.ColumnModifications.Where(o => o.IsCondition).ToList();
-            foreach (var o in ColumnModificationParamterHandler(colNames).OrderBy(o => Convert.ToInt32(o.Key.Replace("p", ""))))
+            var conditionColumns = command.ColumnModifications.Where(o => o.IsCondition).ToList();
+            foreach (var o in ColumnModificationsByParameterName(conditionColumns).OrderBy(o => Convert.ToInt32(o.Key.Replace("p", ""))))
             {
                 var col = o.Value;
                 if (col.UseCurrentValueParameter)
@@ -304,11 +304,10 @@ namespace GBase.EntityFrameworkCore.Update
             // Index of the first buffered command, because every earlier command already has its
             // mapping entry.
             var commandPosition = ResultSetMappings.Count;
-            ResultSetMapping resultSetMapping;
-            resultSetMapping = UpdateSqlGenerator.AppendBulkInsertOperation(
+            var resultSetMapping = UpdateSqlGenerator.AppendBulkInsertOperation(
                 SqlBuilder,
                 _pendingBulkInsertCommands,
-                commandPosition, out var requireTransaction);
+                commandPosition, out _);
             // All buffered rows share one mapping, and their parameters are appended in buffer
             // order to match the rows in the statement.
             foreach (var modCmd in _pendingBulkInsertCommands)
