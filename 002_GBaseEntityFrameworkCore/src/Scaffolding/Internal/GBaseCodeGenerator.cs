@@ -17,7 +17,7 @@ internal class GBaseCodeGenerator : ProviderCodeGenerator
     ///     A reference to <see cref="GBaseDbContextOptionsExtensions.UseGBase(DbContextOptionsBuilder, string?, Action{GBaseDbContextOptionsBuilder}?)" />
     ///     method info in this compilation.
     /// </summary>
-    private static readonly MethodInfo UseGBaseServerMethodInfo = typeof(GBaseDbContextOptionsExtensions).GetRuntimeMethod(
+    private static readonly MethodInfo UseGBaseMethodInfo = typeof(GBaseDbContextOptionsExtensions).GetRuntimeMethod(
         nameof(GBaseDbContextOptionsExtensions.UseGBase),
         [typeof(DbContextOptionsBuilder), typeof(string), typeof(Action<GBaseDbContextOptionsBuilder>)])!;
 
@@ -33,7 +33,7 @@ internal class GBaseCodeGenerator : ProviderCodeGenerator
     /// <inheritdoc />
     public override MethodCallCodeFragment GenerateUseProvider(string? connectionString, MethodCallCodeFragment? providerOptions) =>
         new(
-            UseGBaseServerMethodInfo,
+            UseGBaseMethodInfo,
             providerOptions == null
                 ? [connectionString]
                 : [connectionString, new NestedClosureCodeFragment("x", providerOptions)]);

@@ -317,7 +317,7 @@ internal class GBaseDatabaseModelFactory : DatabaseModelFactory
             var cmdWhere = $@"t.tabtype ='T' AND t.tabid >= 101 AND t.tabname <> '{HistoryRepository.DefaultTableName.ToLower()}'";
             if (tableFilter != null)
             {
-                cmdWhere += " AND " + tableFilter($"TRIM(t.owner)", "t.tabname");
+                cmdWhere += " AND " + tableFilter("TRIM(t.owner)", "t.tabname");
             }
 
             command.CommandText = cmdText + "WHERE " + cmdWhere;
@@ -441,7 +441,7 @@ WHERE t.tabid >= 100 AND {tableFilter} ORDER BY table_schema, table_name, ordina
                         var scale = dataRecord.GetValueOrDefault<int>("scale");
                         var nullable = dataRecord.GetValueOrDefault<bool>("is_nullable");
                         var isSerial = dataRecord.GetValueOrDefault<bool>("is_serial");
-                        var datetime_precision = dataRecord.GetValueOrDefault<int>("datetime_precision");
+                        var dateTimePrecision = dataRecord.GetValueOrDefault<int>("datetime_precision");
                         var defaultValueType = dataRecord.GetValueOrDefault<string>("default_value_type");
                         var defaultValue = dataRecord.GetValueOrDefault<string>("default_sql")!;
                         var computedValue = string.Empty;
@@ -449,7 +449,7 @@ WHERE t.tabid >= 100 AND {tableFilter} ORDER BY table_schema, table_name, ordina
                         // The store type must be computed before the default value, because the
                         // default rewriting branches on the store type text (datetime, date,
                         // money, char).
-                        var storeType = GetStoreType(typeName, maxLength, precision, scale, datetime_precision);
+                        var storeType = GetStoreType(typeName, maxLength, precision, scale, dateTimePrecision);
 
                         defaultValue = GetAndSetupDefaultValue(defaultValueType, defaultValue, storeType);
 
@@ -589,7 +589,7 @@ ORDER BY table_schema, table_name, index_name, key_ordinal";
                         // GBase:Clustered annotation.
                         if (primaryKeyGroup.Key.TypeDesc == "C")
                         {
-                            primaryKey["GBase:Clustered"] = true;
+                            primaryKey[GBaseAnnotationNames.Clustered] = true;
                         }
 
                         foreach (var dataRecord in primaryKeyGroup)
@@ -622,7 +622,7 @@ ORDER BY table_schema, table_name, index_name, key_ordinal";
 
                         if (uniqueConstraintsGroup.Key.TypeDesc == "C")
                         {
-                            uniqueConstraint["GBase:Clustered"] = true;
+                            uniqueConstraint[GBaseAnnotationNames.Clustered] = true;
                         }
 
                         foreach (var dataRecord in uniqueConstraintsGroup)
@@ -853,13 +853,13 @@ ORDER BY table_schema, table_name, name, pc.colno";
         string dataTypeName,
         int maxLength,
         int precision,
-        int scale, int datetime_precision)
+        int scale, int dateTimePrecision)
         => dataTypeName switch
         {
             "decimal" or "numeric" or "money"
                 => scale != 0 ? $"{dataTypeName}({precision}, {scale})" : $"{dataTypeName}({precision})",
 
-            _ when _dateTimePrecisionTypes.Contains(dataTypeName) => ConvertToDateTimeType(datetime_precision),
+            _ when _dateTimePrecisionTypes.Contains(dataTypeName) => ConvertToDateTimeType(dateTimePrecision),
             _ when _maxLengthRequiredTypes.Contains(dataTypeName) => maxLength == -1
                     ? dataTypeName + "(500)"
                     : $"{dataTypeName}({maxLength})",
@@ -895,49 +895,48 @@ ORDER BY table_schema, table_name, name, pc.colno";
     /// </summary>
     private static string ConvertToDateTimeType(int precisionDateTime)
     {
-        string dataTimeStr;
-        GBaseDateTimeFormat dataTimeTypeEnum = (GBaseDateTimeFormat)precisionDateTime;
+        string dateTimeType;
 
-        switch (dataTimeTypeEnum)
+        switch ((GBaseDateTimeFormat)precisionDateTime)
         {
             case GBaseDateTimeFormat.YearToYear                :
-                dataTimeStr = $"datetime year to year";
+                dateTimeType = "datetime year to year";
                 break;
             case GBaseDateTimeFormat.YearToMonth               :
-                dataTimeStr = $"datetime year to month";
+                dateTimeType = "datetime year to month";
                 break;
             case GBaseDateTimeFormat.YearToDay                 :
-                dataTimeStr = $"date";
+                dateTimeType = "date";
                 break;
             case GBaseDateTimeFormat.YearToHour                :
-                dataTimeStr = $"datetime year to hour";
+                dateTimeType = "datetime year to hour";
                 break;
             case GBaseDateTimeFormat.YearToMinute              :
-                dataTimeStr = $"datetime year to minute";
+                dateTimeType = "datetime year to minute";
                 break;
             case GBaseDateTimeFormat.YearToSecond              :
-                dataTimeStr = $"datetime year to second";
+                dateTimeType = "datetime year to second";
                 break;
             case GBaseDateTimeFormat.YearToFraction1           :
-                dataTimeStr = $"datetime year to fraction(1)";
+                dateTimeType = "datetime year to fraction(1)";
                 break;
             case GBaseDateTimeFormat.YearToFraction2           :
-                dataTimeStr = $"datetime year to fraction(2)";
+                dateTimeType = "datetime year to fraction(2)";
                 break;
             case GBaseDateTimeFormat.YearToFraction3           :
-                dataTimeStr = $"datetime year to fraction(3)";
+                dateTimeType = "datetime year to fraction(3)";
                 break;
             case GBaseDateTimeFormat.YearToFraction4           :
-                dataTimeStr = $"datetime year to fraction(4)";
+                dateTimeType = "datetime year to fraction(4)";
                 break;
             case GBaseDateTimeFormat.YearToFraction5           :
-                dataTimeStr = $"datetime year to fraction(5)";
+                dateTimeType = "datetime year to fraction(5)";
                 break;
             default                                       :
                 throw new NotSupportedException($"GBaseDatabaseModelFactory ConvertToDateTimeType(), Pricision '{precisionDateTime}' is not supported.");
         }
 
-        return dataTimeStr;
+        return dateTimeType;
     }
 
     private void GetIndexes(DbConnection connection, IReadOnlyList<DatabaseTable> tables, string? tableFilter)
@@ -1034,7 +1033,7 @@ ORDER BY table_schema, table_name, index_name, key_ordinal";
                         };
                         if (indexGroup.Key.TypeDesc == "C")
                         {
-                            index["GBase:Clustered"] = true;
+                            index[GBaseAnnotationNames.Clustered] = true;
                         }
 
                         foreach (var dataRecord in indexGroup)
