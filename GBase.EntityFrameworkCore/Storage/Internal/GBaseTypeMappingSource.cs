@@ -240,8 +240,7 @@ namespace GBase.EntityFrameworkCore.Storage.Internal
 
             if (clrType != null)
             {
-                RelationalTypeMapping? mapping;
-                if (_clrTypeMappings.TryGetValue(clrType, out mapping))
+                if (_clrTypeMappings.TryGetValue(clrType, out var mapping))
                 {
                     // Ensure precision never set explicitly when mapping from CLR type.
                     // Individual mapping can still define initial precision. For example DateTimeOffset offset.
