@@ -40,6 +40,7 @@ namespace GBase.EntityFrameworkCore.Extensions
                 .TryAdd<IMethodCallTranslatorProvider, GBaseMethodCallTranslatorProvider>()
                 .TryAdd<IMemberTranslatorProvider, GBaseMemberTranslatorProvider>()
                 .TryAdd<IRelationalSqlTranslatingExpressionVisitorFactory, GBaseSqlTranslatingExpressionVisitorFactory>()
+                .TryAdd<IQuerySqlGeneratorFactory, GBaseQuerySqlGeneratorFactory>()
                 .TryAdd<ISingletonOptions, IGBaseOptions>(p => p.GetRequiredService<IGBaseOptions>())
                 .TryAddProviderSpecificServices(
                     b => b

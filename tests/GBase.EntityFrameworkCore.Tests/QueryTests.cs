@@ -68,11 +68,12 @@ namespace GBase.EntityFrameworkCore.Tests
         public void String_members_and_methods_are_computed_by_the_server()
         {
             Assert.Equal(
-                new object[] { 12, "  BOB SMITH ", "  bob smith ", "Bob Smith", "Bob Smith ", "  Bob Smith", "Bob", "Smith ", "  Rob Smith ", 6, true, true, true, false, false },
+                new object[] { 12, "  BOB SMITH ", "  bob smith ", "Bob Smith", "Bob Smith ", "  Bob Smith", "Bob", "Smith ", "  Rob Smith ", 6, true, true, true, false, false, "Bob Smith|Bob" },
                 One(q => q.Select(p => new object[] {
                     p.Name.Length, p.Name.ToUpper(), p.Name.ToLower(), p.Name.Trim(), p.Name.TrimStart(), p.Name.TrimEnd(), p.Name.Substring(2, 3),
                     p.Name.Substring(6), p.Name.Replace("B", "R"), p.Name.IndexOf("Smith"), p.Name.Contains("b S"), p.Name.StartsWith("  B"),
-                    p.Name.EndsWith("th "), string.IsNullOrEmpty(p.Name), string.IsNullOrWhiteSpace(p.Name)}), "  Bob Smith "));
+                    p.Name.EndsWith("th "), string.IsNullOrEmpty(p.Name), string.IsNullOrWhiteSpace(p.Name),
+                    p.Name.Trim() + "|" + p.Name.Substring(2, 3)}), "  Bob Smith "));
         }
 
         [Fact]
